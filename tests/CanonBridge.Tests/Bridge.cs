@@ -26,7 +26,27 @@ internal sealed class Bridge : IDisposable
         process = Process.Start(start)!;
     }
 
+    public static string StandIns => Path.Combine(Root, "stubs", "out");
+
+    public static string Picture => Path.Combine(Root, "stubs", "sample.jpg");
+
     public Process Process => process;
+
+    // The bridge as the README starts it with the stand-ins in stubs/, and two stand-in cameras.
+    public static Bridge WithStandIns() => new(new Dictionary<string, string>
+    {
+        ["WELMETRO_CANON_EDSDK_DIR"] = StandIns,
+        ["LD_LIBRARY_PATH"] = StandIns,
+        ["EDSDK_STUB_IMAGE"] = Picture,
+        ["EDSDK_STUB_CAMERAS"] = "Canon EOS R6;Canon EOS 90D",
+    });
+
+    public static byte[] Image(JsonElement value)
+    {
+        var image = value.GetProperty("image").GetString()!;
+        Assert.StartsWith("data:image/jpeg;base64,", image);
+        return Convert.FromBase64String(image["data:image/jpeg;base64,".Length..]);
+    }
 
     public JsonElement SendLine(string line)
     {
