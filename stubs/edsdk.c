@@ -106,6 +106,17 @@ static property *find_property(camera *item, uint32_t id)
     return NULL;
 }
 
+/* The camera's property, for the property calls: only in an open session, and NotSupported when it has none. */
+static uint32_t open_property(camera *item, uint32_t id, property **found)
+{
+    *found = find_property(item, id);
+    if (!item->open)
+    {
+        return SESSION_NOT_OPEN;
+    }
+    return *found == NULL ? NOT_SUPPORTED : OK;
+}
+
 static int allows(const property *found, uint32_t value)
 {
     if (found->id == PROPERTY_COLOR_TEMPERATURE)
@@ -240,14 +251,11 @@ uint32_t EdsSetCapacity(camera *item, capacity value)
 
 uint32_t EdsGetPropertyData(camera *item, uint32_t id, int32_t parameter, int32_t size, uint32_t *data)
 {
-    property *found = find_property(item, id);
-    if (!item->open)
+    property *found;
+    uint32_t error = open_property(item, id, &found);
+    if (error != OK)
     {
-        return SESSION_NOT_OPEN;
-    }
-    if (found == NULL)
-    {
-        return NOT_SUPPORTED;
+        return error;
     }
     *data = found->value;
     return OK;
@@ -255,14 +263,11 @@ uint32_t EdsGetPropertyData(camera *item, uint32_t id, int32_t parameter, int32_
 
 uint32_t EdsSetPropertyData(camera *item, uint32_t id, int32_t parameter, int32_t size, const uint32_t *data)
 {
-    property *found = find_property(item, id);
-    if (!item->open)
+    property *found;
+    uint32_t error = open_property(item, id, &found);
+    if (error != OK)
     {
-        return SESSION_NOT_OPEN;
-    }
-    if (found == NULL)
-    {
-        return NOT_SUPPORTED;
+        return error;
     }
     if (!allows(found, *data))
     {
@@ -274,14 +279,11 @@ uint32_t EdsSetPropertyData(camera *item, uint32_t id, int32_t parameter, int32_
 
 uint32_t EdsGetPropertyDesc(camera *item, uint32_t id, property_desc *desc)
 {
-    property *found = find_property(item, id);
-    if (!item->open)
+    property *found;
+    uint32_t error = open_property(item, id, &found);
+    if (error != OK)
     {
-        return SESSION_NOT_OPEN;
-    }
-    if (found == NULL)
-    {
-        return NOT_SUPPORTED;
+        return error;
     }
     memset(desc, 0, sizeof *desc);
     desc->count = (int32_t)found->count;
