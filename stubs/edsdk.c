@@ -1,5 +1,5 @@
 /* Stand-in for Canon's EDSDK.dll on Linux, where there is no camera and no EDSDK: a simulated camera behind
-   the 26 Eds* functions that Native (src/canon-bridge/Welmetro/Program.cs) imports, with the struct layouts
+   the 26 Eds* functions that Native (src/Native.cs) imports, with the struct layouts
    declared there. Written for the bridge's tests and start command; not Canon's code. See the README. */
 #include <stdint.h>
 #include <stdio.h>
