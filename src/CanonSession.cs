@@ -252,8 +252,7 @@ internal sealed class CanonSession : IDisposable
 
     private static IntPtr GetCamera(int index, out string description)
     {
-        var error = Native.EdsGetCameraList(out var cameraList);
-        CanonErrors.Check(error, "Không đọc được danh sách máy Canon");
+        CanonErrors.Check(Native.EdsGetCameraList(out var cameraList), "Không đọc được danh sách máy Canon");
         try
         {
             CanonErrors.Check(Native.EdsGetChildCount(cameraList, out int count), "Không đọc được số máy Canon");
@@ -416,8 +415,8 @@ internal sealed class CanonSession : IDisposable
         pendingCapture = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
         try
         {
-            CanonErrors.Check(Native.EdsSendCommand(camera, CameraCommandPressShutterButton, 3), "Máy Canon không chụp được hình");
-            CanonErrors.Check(Native.EdsSendCommand(camera, CameraCommandPressShutterButton, 0), "Không nhả được nút chụp Canon");
+            CanonErrors.Check(Native.EdsSendCommand(camera, CameraCommandPressShutterButton, Native.ShutterCompletely), "Máy Canon không chụp được hình");
+            CanonErrors.Check(Native.EdsSendCommand(camera, CameraCommandPressShutterButton, Native.ShutterOff), "Không nhả được nút chụp Canon");
             var deadline = DateTime.UtcNow.AddSeconds(30);
             while (!pendingCapture.Task.IsCompleted)
             {
