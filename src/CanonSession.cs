@@ -151,8 +151,8 @@ internal sealed class CanonSession : IDisposable
         }
         if (setting.Value != value.Value)
         {
-            var uniqueValue = value.Value;
-            CanonErrors.Check(Native.EdsSetPropertyData(camera, SettingProperty(key), 0, 4, ref uniqueValue), "Không chỉnh được thông số camera");
+            var requestedValue = value.Value;
+            CanonErrors.Check(Native.EdsSetPropertyData(camera, SettingProperty(key), 0, 4, ref requestedValue), "Không chỉnh được thông số camera");
             var deadline = Environment.TickCount64 + 600;
             do
             {
